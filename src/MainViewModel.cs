@@ -6,6 +6,7 @@ using Sanford.Multimedia.Midi;
 using System.IO;
 using System.Windows.Input;
 using System.Windows.Threading;
+using InputDevice = Sanford.Multimedia.Midi.InputDevice;
 
 namespace Glissando
 {
@@ -335,6 +336,8 @@ namespace Glissando
 
             sequencer1.Stopped += new EventHandler<StoppedEventArgs>(HandleStopped);
 
+            sequencer1.Chased += new EventHandler<ChasedEventArgs>(HandleChased);
+
             sequence1.LoadProgressChanged += new System.ComponentModel.ProgressChangedEventHandler(sequence1_LoadProgressChanged);
             sequence1.LoadCompleted += new EventHandler<System.ComponentModel.AsyncCompletedEventArgs>(HandleLoadCompleted);
         }
@@ -397,9 +400,9 @@ namespace Glissando
             _pitchTest.PressKey(p);
         }
 
-        public void ReleaseTestKey(int p, bool dontForget)
+        public void ReleaseTestKey(int p, bool evenIfPedalIsDown)
         {
-            _pitchTest.ReleaseKey(p, dontForget);
+            _pitchTest.ReleaseKey(p, evenIfPedalIsDown);
         }
 
         /// <param name="note">the note</param>

@@ -1,0 +1,9 @@
+namespace Glissando
+{
+    public enum ScaleModifier
+    {
+        Major,
+        Minor,
+        Blues
+    }
+}
