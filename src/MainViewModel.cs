@@ -902,6 +902,7 @@ namespace Glissando
         public void SetLoopEnd()
         {
             LoopEndPosition = sequencer1.Position;
+            IsLooping = true;
         }
     }
 }

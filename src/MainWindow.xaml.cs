@@ -144,6 +144,7 @@ namespace Glissando
             this.CameraControl1.LookAt(this.piano.GetKeyPosition(60), false);
             model = new MainViewModel(this, this.piano);
             this.DataContext = this.model;
+            piano.ColoredKeys = model.ColoredKeys;
             ParseCommandLineArguments();
             // IsEnabled is set before Tick is attached. A DispatcherTimer ticks on this UI thread,
             // so no tick can run before the constructor returns. CheckLoop is polled every 10 ms
@@ -472,6 +473,7 @@ namespace Glissando
         private void ColoredKeysHandler(object sender, RoutedEventArgs e)
         {
             this.model.ColoredKeys = !this.model.ColoredKeys;
+            piano.ColoredKeys = model.ColoredKeys;
             // Toggling the colouring releases every key, including any still held down.
             piano.ReleaseAllKeys();
         }
