@@ -256,8 +256,11 @@ namespace Glissando
 
         public void ReconnectDevices()
         {
-            CloseDevices();
-            ConnectDevices();
+            lock (deviceLock)
+            {
+                CloseDevices();
+                ConnectDevices();
+            }
         }
 
         private void ConnectDevices()
@@ -344,7 +347,8 @@ namespace Glissando
 
         public void Close()
         {
-            sequence1.Dispose();
+            if (sequence1 != null)
+                sequence1.Dispose();
             CloseDevices();
             // Settings are saved last, so device IDs and test options changed during the session
             // are kept.
@@ -473,7 +477,7 @@ namespace Glissando
             // Program changes are recorded before the message is classified, so this call has a
             // side effect even for messages that are not notes.
             if (m.Command == ChannelCommand.ProgramChange)
-                SetChannelInstrument(m.Data1, m.Data2);
+                SetChannelInstrument(m.MidiChannel, m.Data1);
 
             // Channel 9 counted from zero is channel 10, the General MIDI drum channel. It always
             // goes to the other output, never to the piano output.
@@ -544,23 +548,31 @@ namespace Glissando
             ChannelMessage m = new ChannelMessage(ChannelCommand.ProgramChange, channel, instrument);
             bool isPianoMessage = IsPianoMessage(m);
             if (isPianoMessage)
-                pianoOutDevice.Send(m);
-            else
+            {
+                if (pianoOutDevice != null)
+                    pianoOutDevice.Send(m);
+            }
+            else if (outDevice != null)
                 outDevice.Send(m);
         }
 
         private void HandleChased(object sender, ChasedEventArgs e)
         {
-            foreach (ChannelMessage cm in e.Messages)
+            lock (deviceLock)
             {
-                bool isPianoMessage = IsPianoMessage(cm);
-                if (isPianoMessage)
+                foreach (ChannelMessage cm in e.Messages)
                 {
-                    pianoOutDevice.Send(cm);
-                }
-                else
-                {
-                    outDevice.Send(cm);
+                    bool isPianoMessage = IsPianoMessage(cm);
+                    if (isPianoMessage)
+                    {
+                        if (pianoOutDevice != null)
+                            pianoOutDevice.Send(cm);
+                    }
+                    else
+                    {
+                        if (outDevice != null)
+                            outDevice.Send(cm);
+                    }
                 }
             }
         }
@@ -572,20 +584,25 @@ namespace Glissando
 
         private void HandleStopped(object sender, StoppedEventArgs e)
         {
-            foreach (ChannelMessage cm in e.Messages)
+            lock (deviceLock)
             {
-                bool isPianoMessage = IsPianoMessage(cm);
-                if (isPianoMessage)
+                foreach (ChannelMessage cm in e.Messages)
                 {
-                    pianoOutDevice.Send(cm);
+                    bool isPianoMessage = IsPianoMessage(cm);
+                    if (isPianoMessage)
+                    {
+                        if (pianoOutDevice != null)
+                            pianoOutDevice.Send(cm);
+                    }
+                    else
+                    {
+                        if (outDevice != null)
+                            outDevice.Send(cm);
+                    }
+                    // Each message is also passed to the on-screen keyboard so its keys follow what
+                    // was sent.
+                    InvokeNotePlayed(cm);
                 }
-                else
-                {
-                    outDevice.Send(cm);
-                }
-                // Each message is also passed to the on-screen keyboard so its keys follow what
-                // was sent.
-                InvokeNotePlayed(cm);
             }
 
 			// If the sequencer stopped because it reached the end, a full Stop resets the position
@@ -606,6 +623,8 @@ namespace Glissando
             // Loading is done, so SequenceLength and IsMidiFileLoaded can change now; bindings and
             // commands are refreshed together.
             IsLoading = false;
+            if (e.Error != null)
+                Title = NoFileLoaded;
             RaisePropertyChanged("SequenceLength");
             RaisePropertyChanged("IsMidiFileLoaded");
             RaisePropertyChanged("CanPlay");
@@ -863,14 +882,19 @@ namespace Glissando
             {
                 IsLoading = false;
                 Title = Path.GetFileNameWithoutExtension(path);
-                sequencer1.Stop();
+                Stop();
             }
             // Waits 200 ms after stopping, before the sequence that sequencer1 was playing is
             // cleared.
             System.Threading.Thread.Sleep(200);
 
             if (sequence1 == null)
+            {
                 sequence1 = new Sequence();
+                sequencer1.Sequence = sequence1;
+                sequence1.LoadProgressChanged += new System.ComponentModel.ProgressChangedEventHandler(sequence1_LoadProgressChanged);
+                sequence1.LoadCompleted += new EventHandler<System.ComponentModel.AsyncCompletedEventArgs>(HandleLoadCompleted);
+            }
 
             sequence1.Clear();
             try

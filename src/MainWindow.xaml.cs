@@ -51,7 +51,7 @@ namespace Glissando
             "HelpAbout", typeof(MainWindow),
             new InputGestureCollection() 
             { 
-                 new KeyGesture(Key.F10),
+                 new KeyGesture(Key.F1),
             }
         );
         public static RoutedUICommand ColoredKeys = new RoutedUICommand(
@@ -178,7 +178,7 @@ namespace Glissando
 
         public void SetWallPaper()
         {
-            MainGrid.Background =  new ImageBrush(new BitmapImage(new Uri("wallpaper.jpg")));
+            MainGrid.Background =  new ImageBrush(new BitmapImage(new Uri(System.IO.Path.GetFullPath("wallpaper.jpg"))));
         }
 
         #region Command handling
@@ -225,8 +225,8 @@ namespace Glissando
                 {
                     this.model.playKey(newKeyNumber);
                     this.model.PressTestKey(newKeyNumber);
-                    currentKeyNumber = newKeyNumber;
                 }
+                currentKeyNumber = newKeyNumber;
             }
         }
 

@@ -286,7 +286,7 @@ public class PianoModel3D : UIElement3D {
 		double blackright = blackKeyWidth * oa[i];
 		// The lowest and highest keys have no black neighbour outside the range, so no notch is
 		// cut on that side.
-		if (octave == -1) blackleft = 0;
+		if (octave == -1 && i == 5) blackleft = 0;
 		if (octave == 7) blackright = 0;
 		
 		var material = CreateMaterial(Colors.White);

@@ -298,7 +298,7 @@ namespace Glissando
         {
             int[] values = null;
             if (sm == ScaleModifier.Major)  values = new[] { 0, 2, 4, 5, 7, 9, 11 };
-            if (sm == ScaleModifier.Minor)  values = new[] { 0, 2, 3, 5, 7, 9, 11 };
+            if (sm == ScaleModifier.Minor)  values = new[] { 0, 2, 3, 5, 7, 8, 10 };
             if (sm == ScaleModifier.Blues)  values = new[] { 0, 3, 5, 6, 7, 10 };
 
             // Same root formula as GetChord. A Scale whose value is 0 at octave 4 gives 5 * 12 + 0
