@@ -68,9 +68,9 @@ public class PianoModel3D : UIElement3D {
 		set { SetValue(ColoredKeysProperty, value); }
 	}
 	
-	public Point3D GetKeyPosition(int p) {
+	public Point3D GetKeyPosition(int keyNumber) {
 		// X is the key's centre; Y is halfway along a white key, whatever the key colour.
-		return new Point3D(FindKeyPos(p), -whiteKeyLength / 2, 0);
+		return new Point3D(FindKeyPos(keyNumber), -whiteKeyLength / 2, 0);
 	}
 
 	public void ReleaseAllKeys() {
@@ -253,8 +253,7 @@ public class PianoModel3D : UIElement3D {
 		// oa sets how far each black key is offset over the join. Octave 3, index 0 gives 504 +
 		// (22 - 11.5*0.75) + 1 = 518.375.
 		double v = whiteKeyWidth - (blackKeyWidth * oa[i]);
-		double p = l + v + (keyDistance / 2);
-		return p;
+		return l + v + (keyDistance / 2);
 	}
 	
 	GeometryModel3D AddKey(int i, Model3DGroup group) {
