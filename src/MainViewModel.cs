@@ -92,12 +92,11 @@ namespace Glissando
                 // This works out to 60 / (Division × bpm), the seconds per tick. With Division 480
                 // at 120 bpm it is 120 / 480 / 120 / 2 ≈ 0.00104 s, so position 57,600 shows as
                 // "1:00 @ 120 bpm".
-                double msTime = 120d / ((double)sequence1.Division) / (double)tempo / 2;
-                int totalSeconds  = (int)(SequencePosition * msTime);
+                double secondsPerTick = 120d / sequence1.Division / tempo / 2;
+                int totalSeconds  = (int)(SequencePosition * secondsPerTick);
                 int minutes = totalSeconds / 60;
                 int seconds = totalSeconds - minutes * 60;
-                string timeString = string.Format("{0}:{1:00} @ {2:0} bpm", minutes, seconds, tempo);
-                return timeString;
+                return string.Format("{0}:{1:00} @ {2:0} bpm", minutes, seconds, tempo);
             }
         }
 
@@ -107,13 +106,13 @@ namespace Glissando
             set { _Title = value; RaisePropertyChanged("Title"); }
         }
 
-        private bool _IsPitchTestRunningTest;
+        private bool _IsPitchTestRunning;
 
         public bool IsPitchTestRunning
         {
-            get { return _IsPitchTestRunningTest; }
+            get { return _IsPitchTestRunning; }
             // Every assignment runs StartOrStopPitchTest, even when the value does not change.
-            set { _IsPitchTestRunningTest = value; RaisePropertyChanged("IsPitchTestRunning"); StartOrStopPitchTest(); }
+            set { _IsPitchTestRunning = value; RaisePropertyChanged("IsPitchTestRunning"); StartOrStopPitchTest(); }
         }
 
         public int PitchTestTime
@@ -399,14 +398,14 @@ namespace Glissando
             }
         }
 
-        public void PressTestKey(int p)
+        public void PressTestKey(int note)
         {
-            _pitchTest.PressKey(p);
+            _pitchTest.PressKey(note);
         }
 
-        public void ReleaseTestKey(int p, bool evenIfPedalIsDown)
+        public void ReleaseTestKey(int note, bool evenIfPedalIsDown)
         {
-            _pitchTest.ReleaseKey(p, evenIfPedalIsDown);
+            _pitchTest.ReleaseKey(note, evenIfPedalIsDown);
         }
 
         /// <param name="note">the note</param>
@@ -450,8 +449,7 @@ namespace Glissando
             // Stop, Open and CheckLoop, which change the sequencer under the same lock.
             lock (deviceLock)
             {
-                bool isPianoMessage = IsPianoMessage(e.Message);
-                if (isPianoMessage)
+                if (IsPianoMessage(e.Message))
                 {
                     if (pianoOutDevice != null)
                         pianoOutDevice.Send(e.Message);
@@ -528,26 +526,25 @@ namespace Glissando
             }
         }
 
-        private bool IsPiano(int p)
+        private bool IsPiano(int channel)
         {
             return true;
         }
 
-        public void SetChannelInstrument(int data1, int data2)
+        public void SetChannelInstrument(int channel, int instrument)
         {
             // Indices outside 0..127 are ignored so the array lookup stays in range.
-            if (data1 < 0 || data1 >= 128)
+            if (channel < 0 || channel >= 128)
                 return;
 
             //We assume piano is an instrument with number between 0 and 7
-            isPianoChannel[data1] = data2<8;
+            isPianoChannel[channel] = instrument<8;
         }
 
         public void SetInstrument(int channel, int instrument)
         {
             ChannelMessage m = new ChannelMessage(ChannelCommand.ProgramChange, channel, instrument);
-            bool isPianoMessage = IsPianoMessage(m);
-            if (isPianoMessage)
+            if (IsPianoMessage(m))
             {
                 if (pianoOutDevice != null)
                     pianoOutDevice.Send(m);
@@ -562,8 +559,7 @@ namespace Glissando
             {
                 foreach (ChannelMessage cm in e.Messages)
                 {
-                    bool isPianoMessage = IsPianoMessage(cm);
-                    if (isPianoMessage)
+                    if (IsPianoMessage(cm))
                     {
                         if (pianoOutDevice != null)
                             pianoOutDevice.Send(cm);
@@ -588,8 +584,7 @@ namespace Glissando
             {
                 foreach (ChannelMessage cm in e.Messages)
                 {
-                    bool isPianoMessage = IsPianoMessage(cm);
-                    if (isPianoMessage)
+                    if (IsPianoMessage(cm))
                     {
                         if (pianoOutDevice != null)
                             pianoOutDevice.Send(cm);
